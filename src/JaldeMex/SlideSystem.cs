@@ -1,4 +1,5 @@
 using MelonLoader;
+using BoneLib;
 using UnityEngine;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;

@@ -2,6 +2,7 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 using Il2CppSLZ.Marrow;
+using JaldeMex;
 using MelonLoader;
 using System.Collections.Generic;
 using System.Text;
