@@ -207,12 +207,14 @@ namespace Host
             if (gun == null) return;
             var muzzle = gun.firePointTransform != null ? gun.firePointTransform : gun.transform;
             var go = new GameObject("Projectile");
-            go.transform.position = muzzle.position;
+            // By the time the game's post-fire hook runs, the round has left the fire point.
+            go.transform.position = muzzle.position + muzzle.forward * 0.1f;
             go.transform.rotation = muzzle.rotation;
             var projectile = go.AddComponent<Projectile>();
             Hooking.PostFireGun(gun);
+            // The round passes through the one who fires it: the gun and, while held, the rig.
             var hit = Physics.RaycastAll(muzzle.position, muzzle.forward, 500f)
-                .Where(h => !h.collider.transform.IsChildOf(gun.transform))
+                .Where(h => !h.collider.transform.IsChildOf(gun.transform.root))
                 .OrderBy(h => h.distance).FirstOrDefault();
             if (hit.collider != null) projectile.onCollision.Invoke(hit.collider, hit.point, hit.normal);
             Object.Destroy(go);

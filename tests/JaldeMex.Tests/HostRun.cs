@@ -20,6 +20,8 @@ namespace JaldeMex.Tests
         {
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "jaldemex-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
+            // As a run from a folder: the mod also reads that folder's UserData.
+            Directory.SetCurrentDirectory(Folder);
             _host = new GameHost(Folder, Lines.Add);
             _host.Start();
         }
