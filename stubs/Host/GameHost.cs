@@ -289,6 +289,7 @@ namespace Host
                         case Rigidbody rb: parts.Add($"velocity {rb.velocity}"); break;
                         case LineRenderer lr:
                             parts.Add("line " + string.Join(" ", Enumerable.Range(0, lr.positionCount).Select(i => lr.GetPosition(i).ToString())));
+                            parts.Add($"renderer {(lr.enabled ? "on" : "off")} shader {lr.sharedMaterial?.shader?.name} colour {lr.sharedMaterial?.color}");
                             break;
                         case Renderer r:
                             var m = r.sharedMaterial;

@@ -201,10 +201,11 @@ namespace UnityEngine
         {
             Vector3 pos = position;
             Quaternion rot = rotation;
+            Vector3 scale = lossyScale;
             _parent?.Children.Remove(this);
             _parent = p;
             p?.Children.Add(this);
-            if (worldPositionStays) { position = pos; rotation = rot; }
+            if (worldPositionStays) { position = pos; rotation = rot; localScale = p == null ? scale : Divide(scale, p.lossyScale); }
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
