@@ -191,7 +191,7 @@ public class FallPoseSystem
         var lat = Flat(_head.position - _pelvis.position);
         if (lat.sqrMagnitude < 0.01f) return;
         // Horizontal axis across the body; which side of it a limb lies on sorts left from right.
-        var lateral = Vector3.Cross(Vector3.up, lat.normalized);
+        var lateral = Vector3.Cross(lat.normalized, Vector3.up);
 
         _footPos = _footNeg = _kneePos = _kneeNeg = null;
         foreach (var b in _bodies)
@@ -252,7 +252,7 @@ public class FallPoseSystem
         var lat = Flat(_head.position - _pelvis.position);
         if (lat.sqrMagnitude < 0.01f) return;
         var forward = lat.normalized;
-        var lateral = Vector3.Cross(Vector3.up, forward);
+        var lateral = Vector3.Cross(forward, Vector3.up);
 
         var P = _pelvis.position;
         // Gain per second of error: at strength 25, k = 10, so 0.3 m off gives 3 m/s before the

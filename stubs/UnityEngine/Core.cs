@@ -15,7 +15,7 @@ namespace UnityEngine
         private readonly int _id = ++_nextId;
         private static readonly List<Object> Pending = new List<Object>();
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         /// <summary>True once Destroy has taken effect: the object then compares equal to null.</summary>
         public bool IsDestroyed { get; private set; }
 
@@ -126,6 +126,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        /// <summary>A component's name is its object's name, as in Unity.</summary>
+        public override string name { get => gameObject?.name ?? ""; set { if (!(gameObject is null)) gameObject.name = value; } }
         internal virtual void Awake() { }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
