@@ -156,7 +156,6 @@ namespace JaldeMex
 
             var viewGo = new GameObject("JaldeMex_CameraView");
             viewGo.transform.SetParent(_body.transform, false);
-            viewGo.transform.localPosition = new Vector3(0f, 0f, 0.1f);
             _cam = viewGo.AddComponent<Camera>();
             // copy the real player camera's setup (clear flags, rendering layers, post processing) so
             // what it sees isn't just a flat colour, then disable ALL stereo rendering on the copy so it
@@ -168,7 +167,9 @@ namespace JaldeMex
             }
             catch { }
             // These settings must come after CopyFrom, which would otherwise overwrite them with
-            // the main camera's.
+            // the main camera's (CopyFrom also moves the view to the main camera's pose).
+            viewGo.transform.localPosition = new Vector3(0f, 0f, 0.1f);
+            viewGo.transform.localRotation = Quaternion.identity;
             _cam.stereoTargetEye = StereoTargetEyeMask.None;
             _cam.enabled = false; // rendering is driven manually in LateUpdate so we control the cost
             // The lens sphere reaches 0.07 + 0.0375 = 0.1075 along z, only 7.5 mm past the view

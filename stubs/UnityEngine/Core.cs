@@ -126,6 +126,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public new string name { get => gameObject.name; set => gameObject.name = value; }
         internal virtual void Awake() { }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
