@@ -101,8 +101,7 @@ namespace BoneLib.BoneMenu
     public class Element
     {
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
-        public Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        public Element(string name, Color color) { ElementName = name; }
     }
 
     public class FunctionElement : Element
@@ -126,12 +125,11 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<int> _callback;
         public int Value { get; private set; }
-        public int Increment { get; }
         public int MinValue { get; }
         public int MaxValue { get; }
 
         public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
-        { Value = value; Increment = increment; MinValue = min; MaxValue = max; _callback = callback; }
+        { Value = value; MinValue = min; MaxValue = max; _callback = callback; }
 
         public void SetValue(int v) { Value = Math.Clamp(v, MinValue, MaxValue); _callback?.Invoke(Value); }
     }
@@ -194,9 +192,7 @@ namespace BoneLib.Notifications
     public class NotificationText
     {
         public string Text { get; set; }
-        public Color Color { get; set; }
-        public bool RichText { get; set; }
-        public NotificationText(string text, Color color, bool richText = false) { Text = text; Color = color; RichText = richText; }
+        public NotificationText(string text, Color color, bool richText = false) { Text = text; }
     }
 
     public class Notification

@@ -34,7 +34,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(T[] items) : base(items) { }
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
     }
 

@@ -179,7 +179,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -209,8 +208,6 @@ namespace UnityEngine
             p?.Children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; localScale = p == null ? scale : Divide(scale, p.lossyScale); }
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public Transform Find(string n) => Children.FirstOrDefault(c => c.gameObject.name == n);
 

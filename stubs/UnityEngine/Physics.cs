@@ -15,12 +15,9 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 worldCenterOfMass => transform.position;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForceAtPosition(force, worldCenterOfMass, mode);
 
         public void AddForceAtPosition(Vector3 force, Vector3 at, ForceMode mode = ForceMode.Force)
         {
@@ -54,8 +51,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool isTrigger { get; set; }
-        public bool enabled { get; set; } = true;
-
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -198,14 +193,12 @@ namespace UnityEngine
         public float distance { get; set; }
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Transform transform => collider?.transform;
     }
 
     public static class Physics
     {
         private static IEnumerable<Collider> Live() =>
-            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<Collider>().Where(c => c.enabled).ToList();
+            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<Collider>().ToList();
 
         public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity) =>
             SphereCastAll(origin, 0f, direction, maxDistance);

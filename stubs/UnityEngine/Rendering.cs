@@ -74,7 +74,6 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader != null && shader.Properties.Contains(name);
         public void SetInt(string name, int value) => _ints[name] = value;
-        public int GetInt(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
         public void SetTexture(string name, Texture t) => _textures[name] = t;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
         public void SetTextureScale(string name, Vector2 s) => _scales[name] = s;
@@ -88,7 +87,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
 
         public Material sharedMaterial { get => _materials[0]; set => _materials[0] = value; }
 
@@ -102,13 +100,6 @@ namespace UnityEngine
         public Il2CppReferenceArray<Material> materials
         {
             get { for (int i = 0; i < _materials.Length; i++) Own(i); return new Il2CppReferenceArray<Material>(_materials.ToArray()); }
-            set { _materials = value.ToArray(); foreach (var m in _materials) _own.Add(m); }
-        }
-
-        public Il2CppReferenceArray<Material> sharedMaterials
-        {
-            get => new Il2CppReferenceArray<Material>(_materials.ToArray());
-            set => _materials = value.ToArray();
         }
 
         private Material Own(int i)
@@ -172,7 +163,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Mesh : Object
@@ -194,8 +184,6 @@ namespace UnityEngine
             foreach (var v in Vertices) b.Encapsulate(v);
             bounds = b;
         }
-
-        public void RecalculateNormals() { }
 
         /// <summary>The corners of a built-in primitive's shape.</summary>
         internal static Mesh Primitive(PrimitiveType type)
@@ -231,11 +219,9 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
             _pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; private set; }
 
         public static Texture2D whiteTexture
         {
@@ -253,7 +239,6 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => _pixels.ToArray();
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
 
         internal void Resize(int w, int h, Color[] pixels) { width = w; height = h; _pixels = pixels; }
@@ -331,20 +316,18 @@ namespace UnityEngine
         public static Camera main { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float fieldOfView { get; set; } = 60f;
         public RenderTexture targetTexture { get; set; }
-        /// <summary>How many frames were rendered: nothing is drawn.</summary>
-        public int RenderCount { get; private set; }
 
         public void CopyFrom(Camera other)
         {
-            nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; fieldOfView = other.fieldOfView;
+            nearClipPlane = other.nearClipPlane; fieldOfView = other.fieldOfView;
             stereoTargetEye = other.stereoTargetEye; targetTexture = other.targetTexture;
             transform.position = other.transform.position; transform.rotation = other.transform.rotation;
         }
 
-        public void Render() => RenderCount++;
+        /// <summary>Draws nothing: the target stays blank.</summary>
+        public void Render() { }
     }
 
     public class Light : Behaviour
