@@ -100,7 +100,6 @@ namespace UnityEngine
         {
             var c = new T { gameObject = this };
             Components.Add(c);
-            c.Awake();
             return c;
         }
 
@@ -128,7 +127,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         /// <summary>A component's name is its object's name, as in Unity.</summary>
         public override string name { get => gameObject?.name ?? ""; set { if (!(gameObject is null)) gameObject.name = value; } }
-        internal virtual void Awake() { }
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
