@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -11,14 +10,6 @@ namespace JaldeMex.Tests
         private const string Tap = "button right stick 1\nwait 0.05\nbutton right stick 0\nwait 0.05";
         private const string Spawn = "press JaldeMex|Gear|Tear Gas|Spawn Tear Gas Canister";
         private const string Clip = "button left stick 1\nwait 0.05\nbutton left stick 0\nwait 0.05";
-
-        /// <summary>The velocity a scene line shows for the object's Rigidbody.</summary>
-        private static UnityEngine.Vector3 Velocity(string sceneLine)
-        {
-            var p = sceneLine.Split(" | ").First(s => s.StartsWith("velocity ")).Substring(9).Trim('(', ')')
-                .Split(", ").Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return new UnityEngine.Vector3(p[0], p[1], p[2]);
-        }
 
         [Fact]
         public void BreachingChargeRidesTheDoorAndThreeTapsBlowItIntoTheWall()
@@ -43,8 +34,8 @@ namespace JaldeMex.Tests
             var taps = run.Do(Tap + "\n" + Tap + "\n" + Tap);
             Assert.Equal(new[] { "[sound] beep", "[sound] beep", "[sound] boom" }, taps.Where(l => l.StartsWith("[sound]")));
             Assert.Null(run.Scene("JaldeMex_BreachingCharge"));
-            Assert.True(Velocity(run.Scene("Door")).z > 50f);
-            Assert.True(Velocity(run.Scene("Pistol")).magnitude > 1f);
+            Assert.True(HostRun.Velocity(run.Scene("Door")).z > 50f);
+            Assert.True(HostRun.Velocity(run.Scene("Pistol")).magnitude > 1f);
             Assert.True(run.Do("scene Sphere").Count > 3);
         }
 
@@ -107,7 +98,7 @@ namespace JaldeMex.Tests
             Assert.Contains("[popup] Tear Gas: Canister ready. Grab it with the side trigger", held);
             Assert.Equal(0.4f, HostRun.Position(run.Scene("JaldeMex_TearGas")).z, 2);
             run.Do("button right grip 0\nwait 0.05");
-            Assert.True(Velocity(run.Scene("JaldeMex_TearGas")).z > 0.5f);
+            Assert.True(HostRun.Velocity(run.Scene("JaldeMex_TearGas")).z > 0.5f);
 
             var burst = run.Do("wait 1.5");
             Assert.Contains("[sound] pop", burst);
@@ -144,7 +135,7 @@ namespace JaldeMex.Tests
             var pelvis = run.Scene("Pelvis");
             Assert.Contains("joint to (0.00, 1.70, 1.95)", pelvis);
             Assert.Contains("max 1.84", pelvis);
-            Assert.True(Velocity(pelvis).z > 0.5f);
+            Assert.True(HostRun.Velocity(pelvis).z > 0.5f);
             var rope = run.Scene("JaldeMex_HarnessRope");
             Assert.Contains("(0.00, 1.70, 1.95) | renderer on", rope);
             Assert.Contains("colour RGBA(0.00, 0.00, 0.00, 1.00)", rope);

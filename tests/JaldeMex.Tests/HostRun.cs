@@ -38,9 +38,15 @@ namespace JaldeMex.Tests
         public string Scene(string name) =>
             Do("scene " + name).Skip(1).FirstOrDefault(l => l.Split(" | ")[0].EndsWith(name));
 
-        public static UnityEngine.Vector3 Position(string sceneLine)
+        public static UnityEngine.Vector3 Position(string sceneLine) => Vector(sceneLine.Split(" | ")[2]);
+
+        /// <summary>The velocity a scene line shows for the object's Rigidbody.</summary>
+        public static UnityEngine.Vector3 Velocity(string sceneLine) =>
+            Vector(sceneLine.Split(" | ").First(s => s.StartsWith("velocity ")).Substring("velocity ".Length));
+
+        private static UnityEngine.Vector3 Vector(string text)
         {
-            var p = sceneLine.Split(" | ")[2].Trim('(', ')').Split(", ").Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var p = text.Trim('(', ')').Split(", ").Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             return new UnityEngine.Vector3(p[0], p[1], p[2]);
         }
     }

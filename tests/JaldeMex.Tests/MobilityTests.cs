@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -18,12 +17,7 @@ namespace JaldeMex.Tests
 
         private static Vector3 At(HostRun run, string name) => HostRun.Position(run.Scene(name));
 
-        private static Vector3 Velocity(HostRun run, string name)
-        {
-            var p = run.Scene(name).Split(" | ")[3].Substring("velocity ".Length).Trim('(', ')').Split(", ")
-                .Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return new Vector3(p[0], p[1], p[2]);
-        }
+        private static Vector3 Velocity(HostRun run, string name) => HostRun.Velocity(run.Scene(name));
 
         [Fact]
         public void ProneHoldLaysBodyAlongFacingCapsCrawlAndStandsUp()
