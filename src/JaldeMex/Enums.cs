@@ -1,6 +1,6 @@
 namespace JaldeMex
 {
-    // The menu choices of the systems. Each goes to CreateEnum, so the first member is the default.
+    // The menu choices of the systems. Each goes to CreateEnum.
 
     public enum LeadLeg { Left, Right }
 

@@ -494,6 +494,8 @@ public class GunModSystem
         foreach (Renderer rend in gun.GetComponentsInChildren<Renderer>())
         {
             if (rend == null) continue;
+            // The old camo is only gone at the end of the frame, so it must not be measured.
+            if (rend.gameObject.name.Contains("JaldeMex_GunCamo")) continue;
             if (empty) { bounds = rend.bounds; empty = false; }
             else bounds.Encapsulate(rend.bounds);
         }

@@ -150,7 +150,7 @@ namespace Host
                 case "hold": Hold(w[1], w[2]); break;
                 case "fire": Fire(w[1]); break;
                 case "wait": Wait(F(w[1])); break;
-                case "level": Hooking.LevelLoaded(new LevelInfo { barcode = w[1], title = string.Join(" ", w.Skip(2)) }); break;
+                case "level": RenderSettings.Reset(); Hooking.LevelLoaded(new LevelInfo { barcode = w[1], title = string.Join(" ", w.Skip(2)) }); break;
                 case "clipboard": GUIUtility.systemCopyBuffer = rest; break;
                 case "scene": PrintScene(rest); break;
                 case "quit": Quit(); return false;

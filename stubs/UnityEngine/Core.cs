@@ -246,6 +246,13 @@ namespace UnityEngine
     {
         public static float ambientIntensity { get; set; } = 1f;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+
+        /// <summary>Gives the ambient light back its scene value, as a newly loaded level does.</summary>
+        internal static void Reset()
+        {
+            ambientIntensity = 1f;
+            ambientLight = new Color(0.2f, 0.2f, 0.2f);
+        }
     }
 
     public static class GUIUtility
@@ -262,8 +269,7 @@ namespace UnityEngine
             GameObject.All.Clear();
             Object.ResetAll();
             Time.time = 0f;
-            RenderSettings.ambientIntensity = 1f;
-            RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f);
+            RenderSettings.Reset();
             GUIUtility.systemCopyBuffer = "";
             Camera.main = null;
             RenderTexture.active = null;

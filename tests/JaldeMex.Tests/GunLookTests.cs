@@ -36,6 +36,11 @@ namespace JaldeMex.Tests
                 int vertices = int.Parse(camo.Single(p => p.StartsWith("mesh ")).Split(' ')[1]);
                 if (style == "Ghillie") Assert.True(vertices > few); else Assert.Equal(few, vertices);
             }
+            // Re-applying replaces the camo at its first size, measured from the gun alone.
+            float Size() => UnityEngine.GameObject.All.Single(g => g.name == "JaldeMex_GunCamo").GetComponent<UnityEngine.MeshFilter>().sharedMesh.bounds.size.magnitude;
+            float first = Size();
+            run.Do($"press {Camo}Apply Camo To Held Gun\npress {Camo}Apply Camo To Held Gun");
+            Assert.InRange(Size(), first * 0.8f, first * 1.2f);
             run.Do("set JaldeMex|Gun Camo ON / OFF off");
             Assert.Contains("| off |", run.Scene("JaldeMex_GunCamo"));
             run.Do("set JaldeMex|Gun Camo ON / OFF on");

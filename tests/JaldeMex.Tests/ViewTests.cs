@@ -123,6 +123,8 @@ namespace JaldeMex.Tests
             Assert.Single(glows);
             Near(6, 1, 0, glows[0]);
 
+            // A new level brings its own lighting, which the goggles boost anew and give back when off.
+            run.Do("level Host.Levels.Arena Arena\nwait 0.1");
             var off = run.Do($"set {Nv}Night Vision ON / OFF off\nwait 0.1\nscene JaldeMex_HeatGlow");
             Assert.Equal("ambient light RGBA(0.20, 0.20, 0.20, 1.00) intensity 1", off[^2]);
             Assert.Contains("| off |", off[^1]);
