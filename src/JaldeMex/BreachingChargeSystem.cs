@@ -83,11 +83,11 @@ namespace JaldeMex
             bool blink = Mathf.Repeat(Time.time, 1f) < 0.2f;
             // Walk backwards so RemoveAt doesn't skip the next entry. A holder destroyed along
             // with the object it was parented to compares equal to null, and its charge is dropped
-            // here.
+            // here with its materials.
             for (int i = _charges.Count - 1; i >= 0; i--)
             {
                 var c = _charges[i];
-                if (c.Root == null) { _charges.RemoveAt(i); continue; }
+                if (c.Root == null) { Cleanup(c); _charges.RemoveAt(i); continue; }
                 if (c.Led != null) c.Led.SetActive(blink);
             }
 
@@ -232,10 +232,11 @@ namespace JaldeMex
         {
             if (_charges.Count == 0) return;
             // The list is cleared only after the loop, because changing it inside foreach would
-            // throw. Charges whose holder is already gone are skipped with no blast.
+            // throw. Charges whose holder is already gone are skipped with no blast, their
+            // materials still destroyed.
             foreach (var c in _charges)
             {
-                if (c.Root == null) continue;
+                if (c.Root == null) { Cleanup(c); continue; }
                 FireEffects.Breach(c.Root.transform.position, c.PushDir, c.Target, _radius, _force, _doorForce);
                 Cleanup(c);
             }

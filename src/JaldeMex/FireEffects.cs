@@ -94,7 +94,7 @@ public static class FireEffects
         // Remaining covers the fuse plus burnAfter, so the fire outlives the blast; if the target
         // was already burning, the existing burn is reused and its fuse and shatter flag are
         // overwritten below.
-        var b = StartBurn(target, explodeAfter + burnAfter);
+        var b = StartBurn(target, Mathf.Max(0.5f, explodeAfter) + burnAfter);
         // The fuse is never shorter than 0.5 s.
         b.ExplodeIn = Mathf.Max(0.5f, explodeAfter);
         b.TotalFuse = b.ExplodeIn;
@@ -106,7 +106,8 @@ public static class FireEffects
             try
             {
                 if (_alarm == null) _alarm = MakeAlarm();
-                var src = b.LightGo.AddComponent<AudioSource>();
+                // A burn that already has an alarm reuses it, so only one ever blares.
+                var src = b.AlarmSrc != null ? b.AlarmSrc : b.LightGo.AddComponent<AudioSource>();
                 src.clip = _alarm; src.loop = true; src.spatialBlend = 1f;
                 src.minDistance = 8f; src.maxDistance = 150f; src.volume = 0.9f;
                 src.Play();

@@ -445,7 +445,13 @@ public class GunModSystem
     {
         try
         {
-            if (e.CamoRoot != null) UnityEngine.Object.Destroy(e.CamoRoot);
+            if (e.CamoRoot != null)
+            {
+                // The mesh and material were made for this camo and don't go with its object.
+                UnityEngine.Object.Destroy(e.CamoRoot.GetComponent<MeshFilter>().sharedMesh);
+                UnityEngine.Object.Destroy(e.CamoRoot.GetComponent<MeshRenderer>().sharedMaterial);
+                UnityEngine.Object.Destroy(e.CamoRoot);
+            }
         }
         catch { }
         e.CamoRoot = null;

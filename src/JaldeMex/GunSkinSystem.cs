@@ -523,11 +523,13 @@ public class GunSkinSystem
             var tex = new Texture2D(2, 2);
             if (!ImageConversion.LoadImage(tex, bytes))
             {
+                UnityEngine.Object.Destroy(tex);
                 Popup("Couldn't read that picture", Color.red, NotificationType.Error);
                 return;
             }
             tex.wrapMode = TextureWrapMode.Repeat;
-            if (_pictureTex != null) UnityEngine.Object.Destroy(_pictureTex);
+            // A gun still skinned with the old picture keeps it.
+            if (_pictureTex != null && !_skins.Exists(e => e.Applied == _pictureTex)) UnityEngine.Object.Destroy(_pictureTex);
             _pictureTex = tex;
             // Switching to MyPicture makes later Apply Skin presses use this picture.
             _preset = CamoPreset.MyPicture;

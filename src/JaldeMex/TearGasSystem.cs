@@ -167,8 +167,8 @@ namespace JaldeMex
             {
                 var c = _cans[i];
                 // Unity's null check also catches objects destroyed from outside, for example by a
-                // scene unload.
-                if (c.Go == null) { _cans.RemoveAt(i); continue; }
+                // scene unload; RemoveCan still destroys its materials.
+                if (c.Go == null) { RemoveCan(c); continue; }
                 c.Age += dt;
 
                 if (!c.Burst) HandleGrab(c, gripL, gripR, pressL, pressR);

@@ -19,6 +19,8 @@ namespace SoldierSpawner
 
 		private GameObject _root;
 		private VideoPlayer _vp;
+		// the screen's own material, which isn't destroyed with _root
+		private Material _mat;
 		private Element _status;
 
 		public LoadingScreenVideo(MelonLogger.Instance log) { _log = log; }
@@ -141,7 +143,7 @@ namespace SoldierSpawner
 				var shader = Shader.Find("Unlit/Texture");
 				if (shader == null) shader = Shader.Find("Sprites/Default");
 				var rend = quad.GetComponent<Renderer>();
-				var mat = new Material(shader);
+				var mat = _mat = new Material(shader);
 				// highest render queue, so the screen draws after everything else
 				mat.renderQueue = 5000;
 				rend.material = mat;
@@ -183,10 +185,12 @@ namespace SoldierSpawner
 				// Destroy happens at the end of the frame. the fields are cleared right away so
 				// the next Play builds new objects
 				if (_root != null) UnityEngine.Object.Destroy(_root);
+				if (_mat != null) UnityEngine.Object.Destroy(_mat);
 			}
 			catch { }
 			_vp = null;
 			_root = null;
+			_mat = null;
 		}
 
 		private void Popup(string text, Color color, NotificationType type)

@@ -84,6 +84,10 @@ namespace JaldeMex.Tests
             Assert.Contains($"{Skins}Pick Picture File|stripes.png  function", run.Do("menu"));
             Assert.Contains("[popup] Gun Skins: Applied stripes.png to this gun", run.Do($"press {Skins}Pick Picture File|stripes.png"));
             Assert.Equal("40x20", Texture(run));
+            // A second picture, loaded with no gun in hand, leaves the first on the gun wearing it.
+            Png(Path.Combine(Pictures(run), "dots.png"), 30, 10);
+            run.Do($"hold right none\npress {Skins}Rescan Picture Folders\npress {Skins}Pick Picture File|dots.png\nwait 0.1");
+            Assert.Equal("40x20", Texture(run));
 
             run.Do("set JaldeMex|Gun Skins ON / OFF off\nquit");
             Assert.Contains("JaldeMex|Gun Skins ON / OFF  bool off", new HostRun(run.Folder).Do("menu"));
