@@ -58,11 +58,11 @@ namespace JaldeMex
             p.CreateBool("Camera ON / OFF", Color.green, _on, v => SetOn(v));
             // Changing mode while on pulls the camera back in front of the player and ends any
             // hold.
-            p.CreateEnum("Camera Mode", Color.white, _mode, v => { _mode = (CamMode)(object)v; if (_on) PlaceInFront(); });
+            p.CreateEnum("Camera Mode", Color.white, _mode, v => { _mode = (CamMode)v; if (_on) PlaceInFront(); });
             p.CreateInt("Field Of View", Color.yellow, _fov, 5, 30, 110, v => _fov = v);
             // While off, only the setting changes; the texture is rebuilt the next time the camera
             // is turned on.
-            p.CreateEnum("Screen Quality", Color.white, _quality, v => { _quality = (CamQuality)(object)v; if (_on) RebuildTexture(); });
+            p.CreateEnum("Screen Quality", Color.white, _quality, v => { _quality = (CamQuality)v; if (_on) RebuildTexture(); });
             p.CreateInt("Frames Per Second", Color.yellow, _fps, 5, 5, 30, v => _fps = v);
             // The menu works in centimetres and the field in metres: 120 cm gives 1.2.
             p.CreateInt("Selfie Distance (cm)", Color.yellow, (int)(_selfieDist * 100), 10, 50, 300, v => _selfieDist = v / 100f);
@@ -365,11 +365,11 @@ namespace JaldeMex
                 RenderTexture.active = oldRT;
                 RenderTexture.ReleaseTemporary(big);
 
-                byte[] arr = tex.EncodeToPNG();
+                byte[] png = tex.EncodeToPNG();
                 Object.Destroy(tex);
                 // The file name is the local time to the second.
                 string name = "JaldeMex_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png";
-                string savedTo = SaveFile(name, arr);
+                string savedTo = SaveFile(name, png);
                 if (savedTo != null) { _log.Msg("Photo saved: " + savedTo); Popup("Photo saved", Color.green, NotificationType.Success); }
                 else Popup("Couldn't save the photo (see the log)", Color.red, NotificationType.Error);
             }
