@@ -97,7 +97,7 @@ namespace JaldeMex
                 _mat.renderQueue = 4990;
                 // Forces the depth test to always pass so the mask draws over world geometry. Only
                 // set on UI/Default, since the fallback shader may not have this property.
-                if (isUi) _mat.SetInt("unity_GUIZTestMode", 8); // Always
+                if (isUi) _mat.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.Always);
                 _quad.GetComponent<Renderer>().material = _mat;
                 // At 1.5 units away, 6 units wide covers about 2*atan(3/1.5), roughly 127 degrees
                 // of view.
