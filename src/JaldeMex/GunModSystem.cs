@@ -46,7 +46,7 @@ public class GunModSystem
     private const float SpawnForwardNudge = 0.08f;
     private const float BestCandidateDistanceSqr = 2.25f;
     private const float DirectShotSphereRadius = 0.06f;
-    private const float rearward_dot_reject = -0.1f;
+    private const float RearwardDotReject = -0.1f;
 
     private MelonPreferences_Entry<bool> _camoPref;
     private MelonPreferences_Entry<bool> _homingPref;
@@ -198,7 +198,7 @@ public class GunModSystem
                 // Rejects projectiles behind the muzzle, where a dot below -0.1 means more than
                 // about 96 degrees off the firing direction. Within 1 cm the offset is too short
                 // to normalize, so the angle test is skipped.
-                if (d > 0.0001f && Vector3.Dot(delta.normalized, direction) < rearward_dot_reject) continue;
+                if (d > 0.0001f && Vector3.Dot(delta.normalized, direction) < RearwardDotReject) continue;
                 best = p;
                 bestDistance = d;
             }
@@ -755,7 +755,7 @@ public class GunModSystem
             for (int j = 0; j < strands; j++)
             {
                 float along = R(start, end);
-                float angle = R(0f, 6.2831855f);
+                float angle = R(0f, 2f * Mathf.PI);
                 Vector3 outward = Make(axis, 0f, Mathf.Cos(angle) * netU, Mathf.Sin(angle) * netV).normalized;
                 // Mesh directions are in gun space, so down here and Vector3.up below are the
                 // gun's own axes. Downward strands are kept only a quarter of the time.
@@ -931,7 +931,7 @@ public class GunModSystem
     {
         FireEffects.Puff(point, new Color(1f, 0.8f, 0.3f, 0.9f));
         // r.Group is non-null here, since Impact is only called while the target exists.
-        if (_debug) _log.Msg("Guided round hit " + r.Group.name + ". Explode on hit: " + _explode.ToString() + ".");
+        if (_debug) _log.Msg("Guided round hit " + r.Group.name + ". Explode on hit: " + _explode + ".");
 
         GameObject target = r.Group;
         try
