@@ -23,7 +23,7 @@ namespace JaldeMex;
 public class GunSkinSystem
 {
     private MelonPreferences_Entry<bool> _enabledPref;
-    private readonly MelonLoader.MelonLogger.Instance _log;
+    private readonly MelonLogger.Instance _log;
 
     /// <summary>
     /// Starts true, but BuildMenu overwrites it with the saved preference.
@@ -78,7 +78,7 @@ public class GunSkinSystem
     /// </summary>
     private float _cleanTimer = 1f;
 
-    public GunSkinSystem(MelonLoader.MelonLogger.Instance log) => _log = log;
+    public GunSkinSystem(MelonLogger.Instance log) => _log = log;
 
     // The texture properties we look for, most common first. Found by check, not
     // guessed, so whatever this says is what we replace.
@@ -390,13 +390,13 @@ public class GunSkinSystem
                 {
                     // the black stripes stretch out long and wander, like a tiger's
                     // actual stripes, rather than being small evenly-spaced dashes
-                    float long_ = 0.55f * Mathf.PerlinNoise(px + u * 3f, px + v * 14f)
+                    float streak = 0.55f * Mathf.PerlinNoise(px + u * 3f, px + v * 14f)
                                 + 0.45f * Mathf.PerlinNoise(px + 20f + u * 9f, px + 20f + v * 30f);
-                    c = long_ < 0.46f ? new Color(0.03f, 0.02f, 0.02f)
+                    c = streak < 0.46f ? new Color(0.03f, 0.02f, 0.02f)
                       : new Color(0.80f, 0.45f, 0.12f);
                     // The 0.46 to 0.50 band puts a darker orange rim between a black stripe and
                     // the orange.
-                    if (long_ >= 0.46f && long_ < 0.50f) c = new Color(0.55f, 0.30f, 0.08f);
+                    if (streak >= 0.46f && streak < 0.50f) c = new Color(0.55f, 0.30f, 0.08f);
                     break;
                 }
 
@@ -496,11 +496,11 @@ public class GunSkinSystem
                 // Missing folders are skipped, and the per-folder catch means an unreadable folder
                 // only loses its own files.
                 if (!Directory.Exists(folder)) continue;
-                foreach (var pth in Directory.GetFiles(folder))
+                foreach (var path in Directory.GetFiles(folder))
                 {
                     // Lowercased so .PNG and .JPG match too.
-                    var ext = Path.GetExtension(pth).ToLowerInvariant();
-                    if (ext == ".png" || ext == ".jpg" || ext == ".jpeg") files.Add(new FileInfo(pth));
+                    var ext = Path.GetExtension(path).ToLowerInvariant();
+                    if (ext == ".png" || ext == ".jpg" || ext == ".jpeg") files.Add(new FileInfo(path));
                 }
             }
             catch { }
