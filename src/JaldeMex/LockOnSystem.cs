@@ -218,10 +218,10 @@ namespace JaldeMex
             }
 
             string s = g.name ?? "";
-            string loose;
-            if (_titles.TryGetValue(g, out loose) && loose != null)
+            string title;
+            if (_titles.TryGetValue(g, out title) && title != null)
             {
-                s = s + " " + loose;
+                s = s + " " + title;
             }
 
             // Non-letters become spaces so word boundaries work: "Jeep_01" becomes "jeep " and
