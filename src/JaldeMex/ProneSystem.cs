@@ -269,7 +269,7 @@ namespace JaldeMex
             _facing.Normalize();
 
             // Cross(up, facing) points to your right, so a positive side means right of the spine.
-            var psideOfSpine = Vector3.Cross(Vector3.up, _facing);
+            var rightOfSpine = Vector3.Cross(Vector3.up, _facing);
             // A miss is ignored here, so the 0.9 m fallback becomes the ground.
             TryGetGround(pelvis, out _groundY);
 
@@ -321,7 +321,7 @@ namespace JaldeMex
 
                     // Which side of your body this one is on, so the rig keeps
                     // its own width across instead of squeezing to centre.
-                    float side = Vector3.Dot(rb.position - pelvis.position, psideOfSpine) >= 0f ? 1f : -1f;
+                    float side = Vector3.Dot(rb.position - pelvis.position, rightOfSpine) >= 0f ? 1f : -1f;
                     // Lateral is stored signed. A foot on the left gets -0.10 and lies 0.10 m left
                     // of the spine line.
                     _parts.Add(new Part { Rb = rb, Along = along, Height = height, Lateral = side * lateral });
@@ -349,7 +349,7 @@ namespace JaldeMex
                     {
                     }
 
-                    _log.Msg("Rig bodies: " + sb.ToString());
+                    _log.Msg("Rig bodies: " + sb);
                 }
 
                 return;
@@ -363,13 +363,13 @@ namespace JaldeMex
 
         private void StandUp()
         {
-            bool was = IsProne;
+            bool wasProne = IsProne;
             // Velocities are not reset, so parts keep whatever speed the last Apply gave them.
             IsProne = false;
             // Parts are left as-is and just rejoin your body.
             _parts.Clear();
             _pelvis = null;
-            if (was) Popup("Standing up", Color.white, NotificationType.Information);
+            if (wasProne) Popup("Standing up", Color.white, NotificationType.Information);
         }
 
         private void Apply()
@@ -400,7 +400,7 @@ namespace JaldeMex
 
             // Hips land on the ground plus the lie height, with an up-down push capped so
             // nothing overshoots.
-            float hipHeight = Mathf.Clamp((_groundY + HipHeight - hipPos.y) * 8f, -3f, 3f);
+            float liftSpeed = Mathf.Clamp((_groundY + HipHeight - hipPos.y) * 8f, -3f, 3f);
 
             // Side-to-side and forward speed still works over the flat ground, capped at crawl speed.
             var horiz = new Vector3(vel.x, 0f, vel.z);
@@ -408,7 +408,7 @@ namespace JaldeMex
 
             // The pelvis's own vertical speed is discarded. Hips 0.5 m above their target give
             // (-0.5) × 8 = -4, which is clamped to -3 m/s downward.
-            _pelvis.velocity = new Vector3(horiz.x, hipHeight, horiz.z);
+            _pelvis.velocity = new Vector3(horiz.x, liftSpeed, horiz.z);
 
             // Each body part gets a target of its own around the hips, laid out along so your
             // lie matches your body from head to toe, on your facing, then pulled toward that
