@@ -319,7 +319,7 @@ namespace JaldeMex
         {
             // This points to the right of the slide direction: for a direction of +z it is +x.
             Vector3 right = Vector3.Cross(Vector3.up, _dir);
-            Rigidbody front = null, back = null;
+            Rigidbody rightFoot = null, leftFoot = null;
             foreach (Rigidbody b in _bodies)
             {
                 if (b == null) continue;
@@ -328,11 +328,11 @@ namespace JaldeMex
                 // A positive dot means the body is on the right side. On each side the lowest
                 // foot-named body wins.
                 if (Vector3.Dot(b.position - pelvis.position, right) > 0f)
-                { if (front == null || b.position.y < front.position.y) front = b; }
+                { if (rightFoot == null || b.position.y < rightFoot.position.y) rightFoot = b; }
                 else
-                { if (back == null || b.position.y < back.position.y) back = b; }
+                { if (leftFoot == null || b.position.y < leftFoot.position.y) leftFoot = b; }
             }
-            if (front == null || back == null)
+            if (rightFoot == null || leftFoot == null)
             {
                 if (!_warnedNoFeet)
                 {
@@ -344,8 +344,8 @@ namespace JaldeMex
                 }
                 return;
             }
-            _leadFoot = (_lead == LeadLeg.Right) ? front : back;
-            _trailFoot = (_lead == LeadLeg.Right) ? back : front;
+            _leadFoot = (_lead == LeadLeg.Right) ? rightFoot : leftFoot;
+            _trailFoot = (_lead == LeadLeg.Right) ? leftFoot : rightFoot;
         }
 
         // The lead foot is lifted on an arc ahead of the hips, raised by the leg raise angle;
@@ -363,15 +363,15 @@ namespace JaldeMex
             Vector3 common = new Vector3(_dir.x * speed, 0f, _dir.z * speed);
 
             // Lifted foot: placed on an arc in the vertical plane along the slide direction.
-            const float loop = 0.9f;
-            const float back = 0.33f;
+            const float ahead = 0.9f;
+            const float below = 0.33f;
             const float reach = 0.96f;
-            float key = _legRaise * Mathf.Deg2Rad;
+            float raise = _legRaise * Mathf.Deg2Rad;
             // With no raise the arc angle is atan2(-0.33, 0.9), about -20 degrees, and 0.96 is
             // that vector's length. So the foot sits 0.9 m ahead of and 0.33 m below the pivot,
             // which is 0.12 m above ground. A 30 degree raise gives about 10 degrees: 0.95 m ahead
             // and 0.62 m above ground.
-            float phi = Mathf.Atan2(-back, loop) + key;
+            float phi = Mathf.Atan2(-below, ahead) + raise;
             Vector3 liftedFoot = new Vector3(hips.x, _groundY + 0.45f, hips.z)
                 + _dir * (reach * Mathf.Cos(phi)) + Vector3.up * (reach * Mathf.Sin(phi))
                 + side * (sign * 0.14f);
