@@ -298,8 +298,7 @@ namespace JaldeMex
 
             bool gripHeld = c.HeldRight ? gripR : gripL;
             // If the hand is lost, that counts as letting go, and the canister is thrown.
-            if (HandUtil.TryHand(c.HeldRight, out var pos, out var rot)) { }
-            else gripHeld = false;
+            if (!HandUtil.TryHand(c.HeldRight, out var pos, out var rot)) gripHeld = false;
 
             if (gripHeld)
             {
