@@ -142,8 +142,8 @@ public class FallPoseSystem
 
         try
         {
-            var rigs = Player.PhysicsRig.GetComponentsInChildren<Rigidbody>();
-            foreach (var b in rigs)
+            var bodies = Player.PhysicsRig.GetComponentsInChildren<Rigidbody>();
+            foreach (var b in bodies)
             {
                 if (b == null) continue;
                 _bodies.Add(b);
@@ -188,10 +188,10 @@ public class FallPoseSystem
 
     private void StartPose()
     {
-        var lat = Flat(_head.position - _pelvis.position);
-        if (lat.sqrMagnitude < 0.01f) return;
+        var flat = Flat(_head.position - _pelvis.position);
+        if (flat.sqrMagnitude < 0.01f) return;
         // Horizontal axis across the body; which side of it a limb lies on sorts left from right.
-        var lateral = Vector3.Cross(lat.normalized, Vector3.up);
+        var lateral = Vector3.Cross(flat.normalized, Vector3.up);
 
         _footPos = _footNeg = _kneePos = _kneeNeg = null;
         foreach (var b in _bodies)
@@ -249,12 +249,12 @@ public class FallPoseSystem
 
     private void ApplyPose()
     {
-        var lat = Flat(_head.position - _pelvis.position);
-        if (lat.sqrMagnitude < 0.01f) return;
-        var forward = lat.normalized;
+        var flat = Flat(_head.position - _pelvis.position);
+        if (flat.sqrMagnitude < 0.01f) return;
+        var forward = flat.normalized;
         var lateral = Vector3.Cross(forward, Vector3.up);
 
-        var P = _pelvis.position;
+        var hips = _pelvis.position;
         // Gain per second of error: at strength 25, k = 10, so 0.3 m off gives 3 m/s before the
         // cap.
         float k = _strength * 0.4f;
@@ -266,13 +266,13 @@ public class FallPoseSystem
         float side = right ? 1f : -1f;
 
         // Stretched foot: 0.95 m toward the feet, 0.12 m to its own side, 0.1 m off the ground.
-        var tExt = P - forward * 0.95f + lateral * (side * 0.12f);
+        var tExt = hips - forward * 0.95f + lateral * (side * 0.12f);
         tExt.y = _groundY + 0.1f;
         // Other foot 0.4 m down on the opposite side with its knee 0.28 m down and 0.5 m up,
         // giving a bent leg.
-        var tTri = P - forward * 0.4f - lateral * (side * 0.14f);
+        var tTri = hips - forward * 0.4f - lateral * (side * 0.14f);
         tTri.y = _groundY + 0.08f;
-        var tKnee = P - forward * 0.28f - lateral * (side * 0.14f);
+        var tKnee = hips - forward * 0.28f - lateral * (side * 0.14f);
         tKnee.y = _groundY + 0.5f;
 
         Drive(footExt, tExt, k);
@@ -287,9 +287,9 @@ public class FallPoseSystem
         // Caps the correction at 4 m/s.
         if (v.magnitude > 4f) v = v.normalized * 4f;
         // Adds half the pelvis velocity so the legs move along with a sliding body.
-        var damped = v + _pelvis.velocity * 0.5f;
+        var wanted = v + _pelvis.velocity * 0.5f;
         // Blends 60% toward the wanted velocity each physics step instead of snapping to it.
-        rb.velocity = Vector3.Lerp(rb.velocity, damped, 0.6f);
+        rb.velocity = Vector3.Lerp(rb.velocity, wanted, 0.6f);
     }
 
     private void Popup(string text, Color color, NotificationType type)
