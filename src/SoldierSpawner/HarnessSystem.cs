@@ -300,13 +300,12 @@ public class HarnessSystem
         var mat = new Material(shader);
         // 3000 is the start of Unity's transparent queue.
         mat.renderQueue = 3000;
-        var black = Color.black;
         // Black is set on both the material and the line's vertex colors so either kind of shader
         // draws it black.
-        mat.color = black;
+        mat.color = Color.black;
         _line.material = mat;
-        _line.startColor = black;
-        _line.endColor = black;
+        _line.startColor = Color.black;
+        _line.endColor = Color.black;
     }
 
     private LineRenderer? _line;
