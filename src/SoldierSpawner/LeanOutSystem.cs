@@ -213,10 +213,10 @@ namespace SoldierSpawner
 
 			var hasBounds = false;
 			var bounds = new Bounds();
-			var cols2 = best.GetComponentsInChildren<Collider>();
-			for (var i = 0; i < cols2.Length; i++)
+			var vehicleCols = best.GetComponentsInChildren<Collider>();
+			for (var i = 0; i < vehicleCols.Length; i++)
 			{
-				var c = cols2[i];
+				var c = vehicleCols[i];
 				if (c == null || c.isTrigger) continue;
 				if (!hasBounds)
 				{
