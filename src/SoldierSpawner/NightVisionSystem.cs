@@ -232,10 +232,10 @@ public class NightVisionSystem
 
         // Squared distances avoid a square root. 0.17 m reach gives 0.0289 m².
         float reach2 = _reach * _reach;
-        bool near = (lp - eye).sqrMagnitude <= reach2;
+        bool nearL = (lp - eye).sqrMagnitude <= reach2;
         bool nearR = (rp - eye).sqrMagnitude <= reach2;
 
-        if (_gestureCooldown <= 0f && ((pressL && near) || (pressR && nearR)))
+        if (_gestureCooldown <= 0f && ((pressL && nearL) || (pressR && nearR)))
         {
             // The 0.6 s lockout stops two presses close together, or one from each hand, from
             // toggling on and then straight back off.
@@ -462,7 +462,7 @@ public class NightVisionSystem
         // The illuminator only lights in green mode.
         _light.enabled = _illum && _mode == NvMode.Green;
         // 200% gives intensity 2.
-        _light.intensity = 1f * (_brightness / 100f);
+        _light.intensity = _brightness / 100f;
         _light.transform.position = head.position + head.forward * 0.2f;
     }
 
