@@ -231,9 +231,9 @@ public class NightVisionSystem
         _prevGripR = gr;
 
         // Squared distances avoid a square root. 0.17 m reach gives 0.0289 m².
-        float reach2 = _reach * _reach;
-        bool nearL = (lp - eye).sqrMagnitude <= reach2;
-        bool nearR = (rp - eye).sqrMagnitude <= reach2;
+        float reachSqr = _reach * _reach;
+        bool nearL = (lp - eye).sqrMagnitude <= reachSqr;
+        bool nearR = (rp - eye).sqrMagnitude <= reachSqr;
 
         if (_gestureCooldown <= 0f && ((pressL && nearL) || (pressR && nearR)))
         {
