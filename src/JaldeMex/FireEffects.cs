@@ -91,12 +91,13 @@ public static class FireEffects
         bool alarm, bool shatter = true)
     {
         if (target == null) return;
+        // The fuse is never shorter than 0.5 s.
+        float fuse = Mathf.Max(0.5f, explodeAfter);
         // Remaining covers the fuse plus burnAfter, so the fire outlives the blast; if the target
         // was already burning, the existing burn is reused and its fuse and shatter flag are
         // overwritten below.
-        var b = StartBurn(target, Mathf.Max(0.5f, explodeAfter) + burnAfter);
-        // The fuse is never shorter than 0.5 s.
-        b.ExplodeIn = Mathf.Max(0.5f, explodeAfter);
+        var b = StartBurn(target, fuse + burnAfter);
+        b.ExplodeIn = fuse;
         b.TotalFuse = b.ExplodeIn;
         b.Shatter = shatter;
         SpawnBlob(target.transform.TransformPoint(b.LocalCenter),
