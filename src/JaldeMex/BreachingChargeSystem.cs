@@ -232,12 +232,11 @@ namespace JaldeMex
         {
             if (_charges.Count == 0) return;
             // The list is cleared only after the loop, because changing it inside foreach would
-            // throw. Charges whose holder is already gone are skipped with no blast, their
-            // materials still destroyed.
+            // throw. Charges whose holder is already gone make no blast, but are cleaned up all the
+            // same.
             foreach (var c in _charges)
             {
-                if (c.Root == null) { Cleanup(c); continue; }
-                FireEffects.Breach(c.Root.transform.position, c.PushDir, c.Target, _radius, _force, _doorForce);
+                if (c.Root != null) FireEffects.Breach(c.Root.transform.position, c.PushDir, c.Target, _radius, _force, _doorForce);
                 Cleanup(c);
             }
             _charges.Clear();
